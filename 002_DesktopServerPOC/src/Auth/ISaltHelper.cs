@@ -1,0 +1,5 @@
+namespace DesktopServerPOC.Auth {
+	public interface ISaltHelper {
+		string GetSalt(int maximumSaltLength);
+	}
+}

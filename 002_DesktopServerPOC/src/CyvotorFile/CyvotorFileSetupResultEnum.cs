@@ -1,0 +1,6 @@
+namespace DesktopServerPOC.CyvotorFile {
+	public enum CyvotorFileSetupResultEnum {
+		AlreadySetup = 1,
+		SetupSuccessful = 2
+	}
+}

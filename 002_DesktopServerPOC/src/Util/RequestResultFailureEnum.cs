@@ -1,0 +1,8 @@
+namespace DesktopServerPOC.Util {
+	 public enum RequestResultFailureEnum {
+		NoError,
+		BadStatusCode,
+		TimedOut,
+		RequestError
+	}
+}
