@@ -1,7 +1,6 @@
 using DesktopServerPOC;
 using DesktopServerPOC.CyvotorFile;
 using DesktopServerPOC.Cron;
-using DesktopServerPOC.Cron.Scheduling;
 using DesktopServerPOC.OAuth2;
 using DesktopServerPOC.Util;
 using System;

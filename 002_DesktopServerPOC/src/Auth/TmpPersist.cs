@@ -88,5 +88,15 @@ namespace DesktopServerPOC.Auth
                 return new Client(vals[0], vals[1]);
             });
         }
+
+        public async Task SaveToken(string token)
+        {
+            await Task.Run(() => EncryptAndSave(_encryptor, _file + ".token", token));
+        }
+
+        public async Task<string> GetToken()
+        {
+            return await Task.Run(() => FileExists(_file + ".token") ? ReadAndDecrypt(_encryptor, _file + ".token") : null);
+        }
     }
 }

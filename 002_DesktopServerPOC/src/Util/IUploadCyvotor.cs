@@ -11,7 +11,16 @@ namespace DesktopServerPOC.Util {
 		UserError,
 		Timeout,
 		RequestError,
-		BadPort
+		BadPort,
+		Success = Succeeded,
+		Reauthenticate = UnAuthorized,
+		Failed_in_User_Auth = UnAuthorized,
+		CriticalFailure = UnexpectedFailure,
+		Failed_in_Sync_Cloud_Changes = UnexpectedFailure,
+		Failed_to_Connect = UnexpectedFailure,
+		InvalidComputerGuid = BadComputerGuid,
+		AccessDenied = UserError,
+		TimeoutOccurred = Timeout
 	}
 
 	public interface IUploadCyvotor {

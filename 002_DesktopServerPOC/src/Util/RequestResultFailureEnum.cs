@@ -3,6 +3,9 @@ namespace DesktopServerPOC.Util {
 		NoError,
 		BadStatusCode,
 		TimedOut,
-		RequestError
+		RequestError,
+		Auth_Failure,
+		Failed_to_Connect,
+		File_Upload_Rejected
 	}
 }
