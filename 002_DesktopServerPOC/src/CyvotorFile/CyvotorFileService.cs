@@ -81,14 +81,14 @@ namespace DesktopServerPOC.CyvotorFile
         public bool IsFileSetup { get { return _cyvotorFileUtil.IsSetup; } }
                 
         /// <summary>
-        /// With forceSetup the file is set up again, and a new computer GUID and new encryption
+        /// With allowsOverride the file is set up again, and a new computer GUID and new encryption
         /// values replace the old ones.
         /// </summary>
-        public CyvotorFileSetupResultEnum SetupFile(bool forceSetup = false)
+        public CyvotorFileSetupResultEnum SetupFile(bool allowsOverride = false)
         {            
             // A non-short-circuit & is used, but both operands are plain bools, so the result is
             // the same as &&.
-            if(IsFileSetup & !forceSetup)
+            if(IsFileSetup & !allowsOverride)
             {
                 return CyvotorFileSetupResultEnum.AlreadySetup;
             }

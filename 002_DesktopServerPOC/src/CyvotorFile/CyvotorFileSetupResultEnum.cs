@@ -1,6 +1,7 @@
 namespace DesktopServerPOC.CyvotorFile {
 	public enum CyvotorFileSetupResultEnum {
 		AlreadySetup = 1,
-		SetupSuccessful = 2
+		SetupSuccessful = 2,
+		Success = SetupSuccessful
 	}
 }

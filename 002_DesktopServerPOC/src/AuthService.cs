@@ -1,0 +1,54 @@
+using DesktopServerPOC.Auth;
+using DesktopServerPOC.CyvotorFile;
+using DesktopServerPOC.Util;
+
+namespace DesktopServerPOC
+{
+    /// <summary>
+    /// Prepares and opens the .cyvotor file: a file opens only when its computer GUID is this
+    /// computer's and its stored key values verify.
+    /// </summary>
+    public class AuthService
+    {
+        RegistrySettings _registrySettings;
+
+        public AuthService(RegistrySettings registrySettings)
+        {
+            _registrySettings = registrySettings;
+        }
+
+        /// <summary>
+        /// A file is saved in the registry and no reset of it is pending.
+        /// </summary>
+        public bool IsCyvotorFileSetup
+        {
+            get { return !string.IsNullOrEmpty(_registrySettings.CyvotorFile) && !_registrySettings.ResetFileFlag; }
+        }
+
+        /// <summary>
+        /// The setup holds the file open until its Close.
+        /// </summary>
+        public CyvotorFileSetup LoadFileSetup(string cyvotorFile)
+        {
+            return new CyvotorFileSetup(cyvotorFile, _registrySettings);
+        }
+
+        public AuthResult LoadFile(string cyvotorFile)
+        {
+            var cyvotorFileUtil = new CyvotorFileUtil(cyvotorFile);
+            var values = cyvotorFileUtil.GetValues();
+            cyvotorFileUtil.Close();
+
+            if (string.IsNullOrEmpty(values.ComputerGuid))
+                return AuthResult.MissingComputerGuid();
+            if (values.ComputerGuid != _registrySettings.ComputerGuid)
+                return AuthResult.ComputerGuidMismatch();
+
+            var encryption = UserEncryptionWrapper2.LoadExisting(PublicAuthValues2.DeserialUserKeyDetails(values.AuthValues));
+            if (encryption == null)
+                return AuthResult.FailedBadPassword();
+
+            return AuthResult.AuthSuccessful(new CyvotorFileService(cyvotorFile, encryption));
+        }
+    }
+}
