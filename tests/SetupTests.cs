@@ -1,0 +1,89 @@
+using System.IO;
+using System.Threading.Tasks;
+using DesktopServerPOC;
+using DesktopServerPOC.Cron;
+using DesktopServerPOC.CyvotorFile;
+using DesktopServerPOC.Util;
+using Xunit;
+
+namespace Tests
+{
+    public class SetupTests
+    {
+        static string NewCyvotorFile()
+        {
+            string folder = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
+            Directory.CreateDirectory(folder);
+            string path = Path.Combine(folder, "test.cyvotor");
+            File.WriteAllBytes(path, new byte[0]);
+            return path;
+        }
+
+        static CyvotorContents ReadValues(string path)
+        {
+            var util = new CyvotorFileUtil(path);
+            var values = util.GetValues();
+            util.Close();
+            return values;
+        }
+
+        [Fact]
+        public async Task SetupThenLoadKeepsTheTokenEncryptedAndTheSyncSettings()
+        {
+            string path = NewCyvotorFile();
+            var registry = new RegistrySettings();
+            var auth = new AuthService(registry);
+
+            var setup = auth.LoadFileSetup(path);
+            Assert.Equal(CyvotorFileSetupResultEnum.Success, setup.SetupFile(allowsOverride: true));
+            setup.Close();
+
+            var util = new CyvotorFileUtil(path);
+            Assert.True(util.IsSetup);
+            util.Close();
+            Assert.Equal(path, registry.CyvotorFile);
+            Assert.True(auth.IsCyvotorFileSetup);
+            Assert.Equal(registry.ComputerGuid, ReadValues(path).ComputerGuid);
+
+            var result = auth.LoadFile(path);
+            Assert.True(result.WasSuccessful);
+
+            var session = result.CyvotorFileService.StartSession();
+            await session.SaveToken("tok");
+            session.Close();
+            session = result.CyvotorFileService.StartSession();
+            Assert.Equal("tok", await session.GetToken());
+            session.Close();
+            Assert.NotEqual("tok", ReadValues(path).EncryptedToken);
+
+            var settings = new SyncCronSettings { RunAutomaticSync = true };
+            settings.SetInterval("Hour");
+            result.CyvotorFileService.SaveSyncCronSettings(settings);
+            var saved = result.CyvotorFileService.GetSyncCronSettings();
+            Assert.True(saved.RunAutomaticSync);
+            Assert.Equal("Hour", saved.SyncInterval);
+            Directory.Delete(Path.GetDirectoryName(path), true);
+        }
+
+        [Fact]
+        public void AChangedComputerGuidOrASecondSetupIsRefused()
+        {
+            string path = NewCyvotorFile();
+            var registry = new RegistrySettings();
+            var auth = new AuthService(registry);
+            var setup = auth.LoadFileSetup(path);
+            setup.SetupFile(allowsOverride: true);
+            var before = ReadValues(path);
+
+            Assert.Equal(CyvotorFileSetupResultEnum.AlreadySetup, setup.SetupFile());
+            setup.Close();
+            var after = ReadValues(path);
+            Assert.Equal(before.ComputerGuid, after.ComputerGuid);
+            Assert.Equal(before.AuthValues, after.AuthValues);
+
+            registry.ResetComputerGuid();
+            Assert.Equal(AuthResult.FailureType.ComputerGuidMismatch, auth.LoadFile(path).Failure);
+            Directory.Delete(Path.GetDirectoryName(path), true);
+        }
+    }
+}
