@@ -4,7 +4,6 @@ using DesktopServerPOC.CyvotorFile;
 using DesktopServerPOC.Cron;
 using DesktopServerPOC.OAuth2;
 using DesktopServerPOC.Util;
-using SyncGUI.ViewModels;
 using System.Collections.Generic;
 
 namespace SyncGUI.Util

@@ -1,0 +1,8 @@
+using System.Windows;
+
+namespace SyncGUI
+{
+    public partial class App : Application
+    {
+    }
+}
