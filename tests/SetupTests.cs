@@ -5,32 +5,16 @@ using DesktopServerPOC.Cron;
 using DesktopServerPOC.CyvotorFile;
 using DesktopServerPOC.Util;
 using Xunit;
+using static Tests.Fixtures;
 
 namespace Tests
 {
     public class SetupTests
     {
-        static string NewCyvotorFile()
-        {
-            string folder = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
-            Directory.CreateDirectory(folder);
-            string path = Path.Combine(folder, "test.cyvotor");
-            File.WriteAllBytes(path, new byte[0]);
-            return path;
-        }
-
-        static CyvotorContents ReadValues(string path)
-        {
-            var util = new CyvotorFileUtil(path);
-            var values = util.GetValues();
-            util.Close();
-            return values;
-        }
-
         [Fact]
         public async Task SetupThenLoadKeepsTheTokenEncryptedAndTheSyncSettings()
         {
-            string path = NewCyvotorFile();
+            string path = NewFile();
             var registry = new RegistrySettings();
             var auth = new AuthService(registry);
 
@@ -43,7 +27,7 @@ namespace Tests
             util.Close();
             Assert.Equal(path, registry.CyvotorFile);
             Assert.True(auth.IsCyvotorFileSetup);
-            Assert.Equal(registry.ComputerGuid, ReadValues(path).ComputerGuid);
+            Assert.Equal(registry.ComputerGuid, Values(path).ComputerGuid);
 
             var result = auth.LoadFile(path);
             Assert.True(result.WasSuccessful);
@@ -54,7 +38,7 @@ namespace Tests
             session = result.CyvotorFileService.StartSession();
             Assert.Equal("tok", await session.GetToken());
             session.Close();
-            Assert.NotEqual("tok", ReadValues(path).EncryptedToken);
+            Assert.NotEqual("tok", Values(path).EncryptedToken);
 
             var settings = new SyncCronSettings { RunAutomaticSync = true };
             settings.SetInterval("Hour");
@@ -68,16 +52,16 @@ namespace Tests
         [Fact]
         public void AChangedComputerGuidOrASecondSetupIsRefused()
         {
-            string path = NewCyvotorFile();
+            string path = NewFile();
             var registry = new RegistrySettings();
             var auth = new AuthService(registry);
             var setup = auth.LoadFileSetup(path);
             setup.SetupFile(allowsOverride: true);
-            var before = ReadValues(path);
+            var before = Values(path);
 
             Assert.Equal(CyvotorFileSetupResultEnum.AlreadySetup, setup.SetupFile());
             setup.Close();
-            var after = ReadValues(path);
+            var after = Values(path);
             Assert.Equal(before.ComputerGuid, after.ComputerGuid);
             Assert.Equal(before.AuthValues, after.AuthValues);
 
