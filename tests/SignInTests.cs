@@ -31,10 +31,11 @@ namespace Tests
             // With the portal gone, a scheduled sync still gets the saved token.
             manager = factory.SessionManager(OAuthUris.TestUris2());
             Assert.Equal(signedIn.Value.Token, (await StartSession(manager, false)).Value.Token);
-            manager.ResetToken();
             manager.CloseSession();
 
+            // As a Sync Now after a refused token: reset, then start on the same manager.
             manager = factory.SessionManager(OAuthUris.TestUris2());
+            manager.ResetToken();
             var withoutToken = await StartSession(manager, false);
             manager.CloseSession();
             Assert.Equal(ErrorType.ErrorCode.BrowserCloseTimeout, withoutToken.Error.Code);

@@ -41,8 +41,8 @@ namespace SyncGUI.View
         private Subject<Either<ErrorType, TokenDetails>> _onAuthenticateAuto;
         private bool _isUploading;
         /// <summary>
-        /// Set when an upload returns Reauthenticate, so the next manual sync resets the token
-        /// before it starts a session.
+        /// Set when the cloud changes or the upload return Reauthenticate, so the next manual sync
+        /// resets the token before it starts a session.
         /// </summary>
         private bool _prevAuthFailed;
         private ISessionFactory _sessionFactory;
@@ -385,7 +385,9 @@ namespace SyncGUI.View
             {
                 uploader.LogResult(syncResult, DateTime.UtcNow, isAutoSync, ErrorType.ErrorCode.NoError);
                 Trace.WriteLine("WTF 2");
-                TerminateUploadWithErrorStatus(ERROR_GENERIC);
+                var reauthenticate = syncResult.UploadResult == CyvotorUploadResultEnum.Reauthenticate;
+                _prevAuthFailed |= reauthenticate;
+                TerminateUploadWithErrorStatus(!reauthenticate ? ERROR_GENERIC : isAutoSync ? ERROR_AUTH_FAILED_AUTO : ERROR_AUTH_FAILED);
                 return;
             }
 

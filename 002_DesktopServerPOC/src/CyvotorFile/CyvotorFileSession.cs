@@ -23,7 +23,8 @@ namespace DesktopServerPOC.CyvotorFile
 
     /// <summary>
     /// Contents are read once in the constructor. Getters serve that snapshot, so values saved
-    /// later through this session are not reflected by GetCredentials or GetToken.
+    /// later through this session are not reflected by GetCredentials or GetToken; a cleared
+    /// token is.
     /// </summary>
     class CyvotorFileSession : ICyvotorFileSession
     {
@@ -87,6 +88,7 @@ namespace DesktopServerPOC.CyvotorFile
         public void ClearToken()
         {
             _cyvotorFileUtil.ClearToken();
+            _cyvotorContents.EncryptedToken = null;
         }
 
         public async Task SaveCredientials(Client client)
