@@ -50,6 +50,23 @@ namespace Tests
         }
 
         [Fact]
+        public void AFileThatLostItsSetupIsSetUpAgainOnStart()
+        {
+            string path = NewFile();
+            var auth = new AuthService(new RegistrySettings());
+            SetUp(path);
+            // A restored backup without SyncDetails takes the file's place.
+            File.Copy(NewFile("CREATE TABLE Backup (Id int)"), path, true);
+
+            Assert.False(auth.IsCyvotorFileSetup);
+            var setup = auth.LoadFileSetup(path);
+            Assert.Equal(CyvotorFileSetupResultEnum.Success, setup.SetupFile(allowsOverride: true));
+            Assert.True(auth.LoadFile(path).WasSuccessful);
+            setup.Close();
+            Directory.Delete(Path.GetDirectoryName(path), true);
+        }
+
+        [Fact]
         public void AChangedComputerGuidOrASecondSetupIsRefused()
         {
             string path = NewFile();

@@ -18,11 +18,17 @@ namespace DesktopServerPOC
         }
 
         /// <summary>
-        /// A file is saved in the registry and no reset of it is pending.
+        /// The registry's file holds the SyncDetails table.
         /// </summary>
         public bool IsCyvotorFileSetup
         {
-            get { return !string.IsNullOrEmpty(_registrySettings.CyvotorFile) && !_registrySettings.ResetFileFlag; }
+            get
+            {
+                var cyvotorFileUtil = new CyvotorFileUtil(_registrySettings.CyvotorFile);
+                var isSetup = cyvotorFileUtil.IsSetup;
+                cyvotorFileUtil.Close();
+                return isSetup;
+            }
         }
 
         /// <summary>

@@ -4,8 +4,8 @@ using Microsoft.Win32;
 namespace DesktopServerPOC
 {
     /// <summary>
-    /// The program's settings in the current user's registry: the chosen .cyvotor file, this
-    /// computer's GUID and the reset flag.
+    /// The program's settings in the current user's registry: the chosen .cyvotor file and this
+    /// computer's GUID.
     /// </summary>
     public class RegistrySettings
     {
@@ -33,12 +33,6 @@ namespace DesktopServerPOC
         public void ResetComputerGuid()
         {
             Write("ComputerGuid", Guid.NewGuid().ToString());
-        }
-
-        public bool ResetFileFlag
-        {
-            get { return Read("ResetFileFlag") == bool.TrueString; }
-            set { Write("ResetFileFlag", value.ToString()); }
         }
 
         string Read(string name)

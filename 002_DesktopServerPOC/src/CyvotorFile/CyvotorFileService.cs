@@ -105,7 +105,6 @@ namespace DesktopServerPOC.CyvotorFile
             _cyvotorFileUtil.SaveEncryptionInfo(computerGuid, authValues);
 
             _registrySettings.CyvotorFile = _cyvotorFileUtil.CyvotorFile;
-            _registrySettings.ResetFileFlag = false;
 
             return CyvotorFileSetupResultEnum.SetupSuccessful;
         }               
