@@ -1,6 +1,9 @@
 using System;
 using System.IO;
+using System.Linq;
 using System.Reactive;
+using System.Runtime.InteropServices;
+using System.Text;
 using System.Threading.Tasks;
 using DesktopServerPOC;
 using DesktopServerPOC.CyvotorFile;
@@ -54,6 +57,18 @@ namespace Tests
             var values = util.GetValues();
             util.Close();
             return values;
+        }
+
+        [DllImport("libc")]
+        static extern int readlink(string path, byte[] buffer, int size);
+
+        /// <summary>
+        /// How many of this process's open file handles are on the file (Linux's /proc/self/fd).
+        /// </summary>
+        public static int OpenHandles(string path)
+        {
+            var target = new byte[4096];
+            return Directory.GetFiles("/proc/self/fd").Count(fd => Encoding.UTF8.GetString(target, 0, Math.Max(0, readlink(fd, target, target.Length))) == path);
         }
 
         public static PortalServer StartPortal()

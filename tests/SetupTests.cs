@@ -43,6 +43,7 @@ namespace Tests
             var settings = new SyncCronSettings { RunAutomaticSync = true };
             settings.SetInterval("Hour");
             result.CyvotorFileService.SaveSyncCronSettings(settings);
+            Assert.Equal(0, OpenHandles(path));
             var saved = result.CyvotorFileService.GetSyncCronSettings();
             Assert.True(saved.RunAutomaticSync);
             Assert.Equal("Hour", saved.SyncInterval);

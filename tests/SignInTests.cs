@@ -1,5 +1,6 @@
 using System.Net;
 using System.Net.Http;
+using System.Text;
 using System.Threading.Tasks;
 using DesktopServerPOC.OAuth2;
 using SyncGUI.Util;
@@ -69,6 +70,29 @@ namespace Tests
             manager.CloseSession();
             other.Close();
             Assert.Equal(ErrorType.ErrorCode.BadPort, busyPort.Error.Code);
+
+            // A portal whose token reply is a page and not JSON, as a proxy's error page is.
+            var pagePortal = new HttpListener();
+            pagePortal.Prefixes.Add("http://localhost:8091/");
+            pagePortal.Start();
+            _ = Task.Run(async () =>
+            {
+                while (pagePortal.IsListening)
+                {
+                    var ctx = await pagePortal.GetContextAsync();
+                    string path = ctx.Request.Url.AbsolutePath;
+                    if (path.EndsWith("authorize"))
+                        ctx.Response.Redirect("http://localhost:8080/redirect/?state=" + ctx.Request.QueryString["state"] + "&code=Y29kZQ");
+                    var body = Encoding.UTF8.GetBytes(path.EndsWith("register") ? "{\"client_id\":\"a\",\"client_secret\":\"b\"}" : "<html>Busy</html>");
+                    ctx.Response.OutputStream.Write(body, 0, body.Length);
+                    ctx.Response.Close();
+                }
+            });
+            manager = new SessionFactory(SetUp(NewFile())).SessionManager(new OAuthUris("http://localhost:8091/"));
+            var pageReply = await StartSession(manager, true);
+            manager.CloseSession();
+            pagePortal.Close();
+            Assert.Equal(ErrorType.ErrorCode.ServerCrashed, pageReply.Error.Code);
         }
     }
 }

@@ -100,9 +100,8 @@ namespace DesktopServerPOC.Cron
 
         public static bool IsValidInterval(string interval)
         {
-            // This list has "debug (10 mins)" where ComputeInterval has "debug (5 mins)", so the
-            // two checks do not accept the same set. A null interval throws here.
-            string [] options = new string[] {"debug (20 secs)", "debug (10 mins)", "hour", "half day", "day", "week"};            
+            // The same set that ComputeInterval accepts. A null interval throws here.
+            string [] options = new string[] {"debug (20 secs)", "debug (5 mins)", "hour", "half day", "day", "week"};            
             return Array.IndexOf(options, interval.ToLower()) != -1;
         }    
 

@@ -43,12 +43,13 @@ namespace DesktopServerPOC.CyvotorFile
         }
 
         /// <summary>
-        /// Unlike the read path, the util opened here is not closed after saving.
+        /// Like the read path, the util is opened only long enough to save.
         /// </summary>
         public void SaveSyncCronSettings(SyncCronSettings settings)
         {
             var cyvotorFileUtil = new CyvotorFileUtil(_cyvotorFile);
             cyvotorFileUtil.SaveAutoSync(settings.RunAutomaticSync, settings.SyncInterval);
+            cyvotorFileUtil.Close();
         }
                
         /// <summary>

@@ -348,7 +348,12 @@ namespace DesktopServerPOC.OAuth2
             catch (HttpRequestException e)
             {
                 return HttpRequestResult<string>.Error("", RequestResultFailureEnum.RequestError, e.Message);
-            }            
+            }
+            catch (TaskCanceledException)
+            {
+                // HttpClient reports its timeout this way, not as a WebException.
+                return HttpRequestResult<string>.Error("", RequestResultFailureEnum.TimedOut, "Request timed out");
+            }
         }
                
         /// <summary>
@@ -378,8 +383,8 @@ namespace DesktopServerPOC.OAuth2
         }
 
         /// <summary>
-        /// Posts an empty JSON object to register. A non-200 response fails, and a response missing
-        /// either key throws KeyNotFoundException.
+        /// Posts an empty JSON object to register. A request that cannot be sent, a non-200
+        /// response or a response missing either key fails.
         /// </summary>
         async Task<Either<string, Client>> AquireCredentialsFromAuthority()
         {
@@ -390,7 +395,15 @@ namespace DesktopServerPOC.OAuth2
             string values = serializer.Serialize(new Dictionary<string, string>());
             var content = new StringContent(values);
 
-            var response = await httpClient.PostAsync(_uris.RegistraterClientUri, content);
+            HttpResponseMessage response;
+            try
+            {
+                response = await httpClient.PostAsync(_uris.RegistraterClientUri, content);
+            }
+            catch (Exception e) when (e is HttpRequestException || e is TaskCanceledException)
+            {
+                return Either<string, Client>.Failed("Failed to register client");
+            }
 
             if(response.StatusCode != HttpStatusCode.OK)
             {
@@ -401,6 +414,10 @@ namespace DesktopServerPOC.OAuth2
             string responseString = await response.Content.ReadAsStringAsync();
 
             var credentialsJson = serializer.Deserialize<Dictionary<string, string>>(responseString);
+            if (!credentialsJson.ContainsKey(PARAM_CLIENT_ID) || !credentialsJson.ContainsKey(PARAM_CLIENT_SECRET))
+            {
+                return Either<string, Client>.Failed("Failed to register client");
+            }
             string clientId = credentialsJson[PARAM_CLIENT_ID];
             string clientSecret = credentialsJson[PARAM_CLIENT_SECRET];
 
@@ -531,7 +548,16 @@ namespace DesktopServerPOC.OAuth2
                                 ctx.Response.ContentLength64 = buf.Length;
                                 ctx.Response.OutputStream.Write(buf, 0, buf.Length);
                             }
-                            catch { } 
+                            catch (Exception e)
+                            {
+                                // A handler that throws has notified no one, so the failure is
+                                // reported here and the session does not wait forever.
+                                if (result == null)
+                                {
+                                    onError.OnNext(Either<ErrorType, T>.Failed(ErrorType.Failed(ErrorType.ErrorCode.ServerCrashed, e.Message)));
+                                    onError.OnCompleted();
+                                }
+                            }
                             finally
                             {
                                 // always close the stream, 

@@ -70,11 +70,11 @@ namespace DesktopServerPOC.Util
         }
 
         /// <summary>
-        /// Also sets the status to -1, so a result built here never reports RequestSuccessful.
+        /// Sets the status to 200, so a result built here reports RequestSuccessful.
         /// </summary>
         public static HttpRequestResult<T> Ok(T result)
         {
-            var requestResult = new HttpRequestResult<T>(-1, result);
+            var requestResult = new HttpRequestResult<T>(200, result);
             return requestResult;
         }
 

@@ -3,14 +3,14 @@ using DesktopServerPOC.OAuth2;
 namespace DesktopServerPOC.Util
 {
     /// <summary>
-    /// A Value that is not null means success, so Ok(null) reports as failed.
+    /// Only Ok with a Value that is not null means success, so Ok(null) and Failed report as failed.
     /// </summary>
     public class Either<E, V>
     {
         public V Value { get; private set; }
         public E Error { get; private set; }
 
-        public bool WasSuccessful { get => Value != null; }
+        public bool WasSuccessful { get; private set; }
         public bool HasFailed { get => !WasSuccessful; }
 
         public static Either<E, V> Failed(E error)
@@ -24,6 +24,7 @@ namespace DesktopServerPOC.Util
         {
             var eitherResult = new Either<E, V>();
             eitherResult.Value = result;
+            eitherResult.WasSuccessful = result != null;
             return eitherResult;
         }
     }
