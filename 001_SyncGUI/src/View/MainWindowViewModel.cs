@@ -20,8 +20,8 @@ namespace SyncGUI.View
 {
     /// <summary>
     /// Main screen. Only one sync runs at a time, guarded by _isUploading under _SyncLock. A sync
-    /// holds a session manager from its start until its authentication result arrives; then the
-    /// manager is closed and cleared.
+    /// holds a session manager from its start until its authentication result arrives, or until
+    /// the session fails to start; then the manager is closed and cleared.
     /// </summary>
     class MainWindowViewModel : Caliburn.Micro.Screen
     {
@@ -226,7 +226,14 @@ namespace SyncGUI.View
                     // session starts or the result could be lost.
                     _onAuthenticateAuto = new Subject<Either<ErrorType, TokenDetails>>();
                     _onAuthenticateAuto.Subscribe(r => UploadCyvotorFileWithToken(isAutoSync: true, authenticationResult: r));
-                    await _sessionManager.StartSessionAsync(_onAuthenticateAuto, false);
+                    try
+                    {
+                        await _sessionManager.StartSessionAsync(_onAuthenticateAuto, false);
+                    }
+                    catch (Exception)
+                    {
+                        TerminateFailedSessionStart();
+                    }
                 }).Start();
             });
         }
@@ -291,7 +298,14 @@ namespace SyncGUI.View
             new Thread(async () =>
             {
                 Thread.CurrentThread.IsBackground = true; // Ensures app can close down while sync is running
-                await DoRunSync(prevAuthFailed);
+                try
+                {
+                    await DoRunSync(prevAuthFailed);
+                }
+                catch (Exception)
+                {
+                    TerminateFailedSessionStart();
+                }
             }).Start();
         }
 
@@ -317,7 +331,7 @@ namespace SyncGUI.View
                     // the dispatcher.
                     UpdateStatus("Authentication required. A browser window should open in a few moments. Please follow the instructions in it to continue.");
                 };
-            });
+            }).Unwrap();
         }
 
         /// <summary>
@@ -373,6 +387,7 @@ namespace SyncGUI.View
                 // shown the status.
                 uploader.LogResult(CyvotorUploadResult<string>.Failed(uploadResult, "Authentication", authenticationResult.Error.Message),
                     DateTime.UtcNow, isAutoSync, authenticationResult.Error.Code);
+                uploader.Close();
                 return;
             }
 
@@ -384,6 +399,7 @@ namespace SyncGUI.View
             if (!syncResult.WasSuccessful)
             {
                 uploader.LogResult(syncResult, DateTime.UtcNow, isAutoSync, ErrorType.ErrorCode.NoError);
+                uploader.Close();
                 Trace.WriteLine("WTF 2");
                 var reauthenticate = syncResult.UploadResult == CyvotorUploadResultEnum.Reauthenticate;
                 _prevAuthFailed |= reauthenticate;
@@ -402,6 +418,7 @@ namespace SyncGUI.View
             {
                 uploader.LogResult(CyvotorUploadResult<string>.Failed(CyvotorUploadResultEnum.CriticalFailure, "Compressing Cyvotor", e.Message),
                     DateTime.UtcNow, isAutoSync, ErrorType.ErrorCode.CyvotorServiceNotSetup);
+                uploader.Close();
                 TerminateUploadWithErrorStatus(ERROR_GENERIC);
                 return;
             }
@@ -441,7 +458,7 @@ namespace SyncGUI.View
                 }
                 StatusMessage = newStatus;
                 NotifySyncPropertyChange();
-                ShowTaskBarError(false);
+                ShowTaskBarError(status != CyvotorUploadResultEnum.Success);
             });
         }
 
@@ -484,6 +501,20 @@ namespace SyncGUI.View
                 NotifySyncPropertyChange();
                 ShowTaskBarError(true);
             });
+        }
+
+        /// <summary>
+        /// A session that throws while starting delivers no authentication result, so its manager
+        /// is closed and cleared here and the sync ends with the generic error.
+        /// </summary>
+        private void TerminateFailedSessionStart()
+        {
+            if (_sessionManager != null)
+            {
+                _sessionManager.CloseSession();
+                _sessionManager = null;
+            }
+            TerminateUploadWithErrorStatus(ERROR_GENERIC);
         }
 
         /// <summary>

@@ -135,6 +135,8 @@ namespace SyncGUI.View
 
         private async Task DoFinishSetup()
         {
+            // A file that cannot be read or set up ends like a cancel, so the user stays on this
+            // screen and can choose again.
             AuthResult result = await Task.Factory.StartNew(() =>
             {
                 var fileSetup = _authService.LoadFileSetup(_cyvotorFile);
@@ -149,10 +151,16 @@ namespace SyncGUI.View
                 }
                 // Override is allowed because the file is either not set up yet or the user just
                 // agreed to reset it.
-                fileSetup.SetupFile(allowsOverride: true );
-                fileSetup.Close();
+                try
+                {
+                    fileSetup.SetupFile(allowsOverride: true );
+                }
+                finally
+                {
+                    fileSetup.Close();
+                }
                 return _authService.LoadFile(_cyvotorFile);
-            });
+            }).ContinueWith(setup => setup.IsFaulted ? AuthResult.UserCancelled() : setup.Result);
 
             // Back on the UI thread. Success opens the main page with the loaded service;
             // otherwise the button state is refreshed so the user can retry.
