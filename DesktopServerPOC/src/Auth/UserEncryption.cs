@@ -1,228 +1,262 @@
-using Microsoft.IdentityModel.Tokens;
 using System;
 using System.IO;
-
+using System.Linq;
 using System.Security.Cryptography;
+using System.Text;
+using Microsoft.IdentityModel.Tokens;
 
-namespace DesktopServerPOC.Auth
-{
-    /// <summary>
-    /// IV and ciphertext are serialized as base64url "iv:cipher", and that string is
-    /// base64url-encoded again as a whole.
-    /// </summary>
-    public class EncryptionDetails
-    {
-        public EncryptionDetails()
-        {
-        }
+namespace DesktopServerPOC.Auth {
+	public class UserEncryption {
+		private const int SALT_LENGTH = 64;
 
-        public EncryptionDetails(byte[] iv, byte[] cipherText)
-        {
-            IV = iv;
-            CipherText = cipherText;
-        }
+		public string ConfirmationSalt { get; set; }
 
-        public byte[] IV { get; set; }
-        public byte[] CipherText { get; set; }
+		public byte[] ConfirmationHash { get; set; }
 
-        public static EncryptionDetails Deserialize(string serialized)
-        {
-            var decoded = Base64UrlEncoder.Decode(serialized);
+		public string KeySalt { get; set; }
 
-            // This split is safe because base64url output never contains a colon.
-            var components = decoded.Split(':');
-            if (components.Length != 2)
-                throw new Exception("Not a valid serialized value");
+		public byte[] UserKey { get; private set; }
 
-            var userEncryption = new EncryptionDetails();
-            userEncryption.IV = Base64UrlEncoder.DecodeBytes(components[0]);
-            userEncryption.CipherText = Base64UrlEncoder.DecodeBytes(components[1]);
+		public byte[] Key { get; private set; }
 
-            return userEncryption;
-        }
+		public EncryptionDetails EncryptedKey { get; set; }
 
-        public string Serialize()
-        {
-            if (IV == null || CipherText == null)
-                throw new Exception("IV and CipherText values have not been correctly loaded");
+		public PublicAuthValues PublicValues {
+			get {
+				var values = new PublicAuthValues();
+				values.ConfirmationSalt = ConfirmationSalt;
+				values.KeySalt = KeySalt;
+				values.ConfirmationHash = ConfirmationHash;
+				values.EncryptedKey = EncryptedKey;
+				return values;
+			}
+		}
 
-            string ivStr = Base64UrlEncoder.Encode(IV);
-            string cipherTextStr = Base64UrlEncoder.Encode(CipherText);
+		public PublicAuthValues2 PublicValues2 {
+			get {
+				var values = new PublicAuthValues2();
+				values.ConfirmationSalt = ConfirmationSalt;
+				values.ConfirmationHash = ConfirmationHash;
+				values.EncryptedKey = Key;
+				return values;
+			}
+		}
 
-            string serializedString = $"{ivStr}:{cipherTextStr}";
+		public static UserEncryption Create() {
+			return Create(new SaltHelper());
+		}
 
-            return Base64UrlEncoder.Encode(serializedString);
-        }
-    }
+		public static UserEncryption Create(ISaltHelper saltHelper) {
+			var rcsp = Rijndael.Create();
+			var userKey = new UserEncryption();
+			userKey.ConfirmationSalt = saltHelper.GetSalt(SALT_LENGTH);
+			userKey.KeySalt = saltHelper.GetSalt(SALT_LENGTH);
+			userKey.Key = rcsp.Key;
+			return userKey;
+		}
 
-    /// <summary>
-    /// The serialized form joins salt, hash and encrypted key in that order. It must stay the same
-    /// as DeserialUserKeyDetails, which reads the parts by position.
-    /// </summary>
-    public class PublicAuthValues2
-    {
-        public string ConfirmationSalt { get; set; }
-        public byte[] ConfirmationHash { get; set; }
-        public byte[] EncryptedKey { get; set; }
+		public static UserEncryption Init(PublicAuthValues values) {
+			var userKey = new UserEncryption();
+			userKey.ConfirmationSalt = values.ConfirmationSalt;
+			userKey.ConfirmationHash = values.ConfirmationHash;
+			userKey.KeySalt = values.KeySalt;
+			userKey.EncryptedKey = values.EncryptedKey;
+			return userKey;
+		}
 
-        public string SerializeUserKeyDetails()
-        {
-            // EncryptedKey is not checked here, although the encode below needs it.
-            if (ConfirmationSalt == null || ConfirmationHash == null)
-                throw new Exception("Missing values required for serialization (has you called GenerateConfirmationHash() ?)");
+		public static UserEncryption Init2(PublicAuthValues2 values) {
+			var userKey = new UserEncryption();
+			userKey.ConfirmationSalt = values.ConfirmationSalt;
+			userKey.ConfirmationHash = values.ConfirmationHash;
+			userKey.Key = values.EncryptedKey;
+			return userKey;
+		}
 
-            var confirmationSaltEncoded = Encode(ConfirmationSalt);
-            var encodedKeySalt = Encode(EncryptedKey);
-            var confirmationHashEncoded = Encode(ConfirmationHash);
+		public static UserEncryption DeserialUserKeyDetails(string serialized) {
+			var splitted = Decode(serialized).Split(':');
+			if (splitted.Length != 3) throw new Exception("Invalid UserKey details serialization");
+			var userKey = new UserEncryption();
+			userKey.ConfirmationSalt = Decode(splitted[0]);
+			userKey.KeySalt = Decode(splitted[1]);
+			userKey.ConfirmationHash = DecodeBytes(splitted[2]);
+			return userKey;
+		}
 
-            string serialized = $"{confirmationSaltEncoded}:{confirmationHashEncoded}:{encodedKeySalt}";
+		public void ClearUserKey() {
+			UserKey = null;
+		}
 
-            return Encode(serialized);
-        }
+		public void ClearKey() {
+			Key = null;
+		}
 
-        public static PublicAuthValues2 DeserialUserKeyDetails(string serialized)
-        {
-            string decoded = Decode(serialized);
-            var components = decoded.Split(':');
+		public void TmpEncryptKey() {
+			ProtectedMemory.Protect(Key, MemoryProtectionScope.SameLogon);
+		}
 
-            if (components.Length != 3)
-                throw new Exception("Invalid UserKey details serialization");
+		public void TmpDecryptKey() {
+			ProtectedMemory.Unprotect(Key, MemoryProtectionScope.SameLogon);
+		}
 
-            return new PublicAuthValues2
-            {
-                ConfirmationSalt = Decode(components[0]),
-                ConfirmationHash = DecodeBytes(components[1]),
-                EncryptedKey = DecodeBytes(components[2])
-            };
-        }
+		public void GenerateConfirmationHash() {
+			this.ConfirmationHash = ComputeHash(Encode(Key), this.ConfirmationSalt);
+		}
 
-        private static string Encode(string value)
-        {
-            return Base64UrlEncoder.Encode(value);
-        }
+		public void GenerateConfirmationHash(string password) {
+			this.ConfirmationHash = ComputeHash(password, this.ConfirmationSalt);
+		}
 
-        private static string Encode(byte[] value)
-        {
-            return Base64UrlEncoder.Encode(value);
-        }
+		public bool VerifyKey() {
+			return VerifyUserPassword(Encode(Key));
+		}
 
-        private static string Decode(string value)
-        {
-            return Base64UrlEncoder.Decode(value);
-        }
+		public bool VerifyUserPassword(string password) {
+			if (ConfirmationHash == null) throw new Exception("No ConfirmationHash been set");
+			var computed = ComputeHash(password, ConfirmationSalt);
+			var equal = true;
+			if (computed.Length != ConfirmationHash.Length) equal = false;
+			for (var i = 0; i < ConfirmationHash.Length; i++) {
+				equal = equal && ConfirmationHash[i] == computed[i];
+			}
+			return equal;
+		}
 
-        private static byte[] DecodeBytes(string value)
-        {
-            return Base64UrlEncoder.DecodeBytes(value);
-        }
-    }
+		public void LoadUserKey(string password) {
+			UserKey = ComputeHash(password, this.KeySalt);
+		}
 
-    /// <summary>
-    /// Keeps the key encrypted at rest and decrypts it only for the length of each Encrypt or
-    /// Decrypt call.
-    /// </summary>
-    public class UserEncryptionWrapper2
-    {
-        private UserEncryption _userEncryption;
+		public void EncryptKey() {
+			EnsureUserKey();
+			if (Key == null) throw new Exception("Key cannot be null");
+			using (var rijn = Rijndael.Create()) {
+				this.EncryptedKey = new EncryptionDetails();
+				this.EncryptedKey.CipherText = EncryptStringToBytes(Encode(Key), UserKey, rijn.IV);
+				this.EncryptedKey.IV = rijn.IV;
+			}
+		}
 
-        public static PublicAuthValues2 SetupNew()
-        {
-            var auth = UserEncryption.Create();
-            // use to encrypt credentials
-            auth.TmpEncryptKey();
-            auth.GenerateConfirmationHash();
+		public void DecryptKey() {
+			if (EncryptedKey == null) throw new Exception("EncryptedKey must be loaded before decrypting the key");
+			EnsureUserKey();
+			this.Key = DecodeBytes(DecryptStringFromBytes(EncryptedKey.CipherText, UserKey, EncryptedKey.IV));
+		}
 
-            if (!auth.VerifyKey())
-            {
-                throw new Exception("Encryption failed");
-            }
+		public EncryptionDetails Encrypt(string plaintext) {
+			EnsureKey();
+			using (var rijn = Rijndael.Create()) {
+				var ed = new EncryptionDetails();
+				ed.CipherText = EncryptStringToBytes(plaintext, Key, rijn.IV);
+				ed.IV = rijn.IV;
+				return ed;
+			}
+		}
 
-            return auth.PublicValues2;
-        }
+		public string Decrypt(EncryptionDetails encrypted) {
+			EnsureKey();
+			return DecryptStringFromBytes(encrypted.CipherText, Key, encrypted.IV);
+		}
 
-        /// <summary>
-        /// Returns null, not an exception, when the key fails to verify.
-        /// </summary>
-        public static UserEncryptionWrapper2 LoadExisting(PublicAuthValues2 values)
-        {
-            var user = UserEncryption.Init2(values);
+		private static byte[] EncryptStringToBytes(string plainText, byte[] Key, byte[] IV) {
+			// Check arguments. 
+			if (plainText == null || plainText.Length <= 0)
+				throw new ArgumentNullException("plainText");
+			if (Key == null || Key.Length == 0)
+				throw new ArgumentNullException("Key");
+			if (IV == null || IV.Length == 0)
+				throw new ArgumentNullException("IV");
+			byte[] encrypted;
+			// Create an Rijndael object 
+			// with the specified key and IV. 
+			using (Rijndael rijAlg = Rijndael.Create()) {
+				rijAlg.Key = Key;
+				rijAlg.IV = IV;
 
-            if (!user.VerifyKey())
-            {
-                return null;
-            }
+				// Create an encryptor to perform the stream transform.
+				var encryptor = rijAlg.CreateEncryptor(rijAlg.Key, rijAlg.IV);
 
-            return new UserEncryptionWrapper2(user);
-        }
+				// Create the streams used for encryption. 
+				using (var msEncrypt = new MemoryStream()) {
+					using (var csEncrypt = new CryptoStream(msEncrypt, encryptor, CryptoStreamMode.Write)) {
+						using (var swEncrypt = new StreamWriter(csEncrypt)) {
+							//Write all data to the stream.
+							swEncrypt.Write(plainText);
+						}
+						encrypted = msEncrypt.ToArray();
+					}
+				}
+			}
 
-        private UserEncryptionWrapper2(UserEncryption userEncryption)
-        {
-            _userEncryption = userEncryption;
-        }
 
-        public EncryptionDetails Encrypt(string value)
-        {
-            // If Encrypt throws, TmpEncryptKey is skipped and the key is left decrypted.
-            _userEncryption.TmpDecryptKey();
-            var result = _userEncryption.Encrypt(value);
-            _userEncryption.TmpEncryptKey();
+			// Return the encrypted bytes from the memory stream. 
+			return encrypted;
 
-            return result;
-        }
+		}
 
-        public string Decrypt(EncryptionDetails encryptionDetails)
-        {
-            _userEncryption.TmpDecryptKey();
-            var result = _userEncryption.Decrypt(encryptionDetails);
-            _userEncryption.TmpEncryptKey();
+		private static string DecryptStringFromBytes(byte[] cipherText, byte[] Key, byte[] IV) {
+			// Check arguments. 
+			if (cipherText == null || cipherText.Length == 0)
+				throw new ArgumentNullException("cipherText");
+			if (Key == null || Key.Length == 0)
+				throw new ArgumentNullException("Key");
+			if (IV == null || IV.Length == 0)
+				throw new ArgumentNullException("IV");
 
-            return result;
-        }
-    }
+			// Declare the string used to hold 
+			// the decrypted text. 
+			string plaintext = null;
 
-    /// <summary>
-    /// Its serialized order is salt:keySalt:hash, which is different from PublicAuthValues2, so the
-    /// two formats cannot be swapped.
-    /// </summary>
-    public class PublicAuthValues
-    {
-        public string ConfirmationSalt { get; set; }
-        public byte[] ConfirmationHash { get; set; }
-        public string KeySalt { get; set; }
-        public EncryptionDetails EncryptedKey { get; set; }
+			// Create an Rijndael object 
+			// with the specified key and IV. 
+			using (var rijAlg = Rijndael.Create()) {
+				rijAlg.Key = Key;
+				rijAlg.IV = IV;
 
-        public string SerializeUserKeyDetails()
-        {
-            if (ConfirmationSalt == null || KeySalt == null || ConfirmationHash == null)
-                throw new Exception("Missing values required for serialization (has you called GenerateConfirmationHash() ?)");
+				// Create a decrytor to perform the stream transform.
+				var decryptor = rijAlg.CreateDecryptor(rijAlg.Key, rijAlg.IV);
 
-            var confirmationSaltEncoded = Encode(ConfirmationSalt);
-            var encodedKeySalt = Encode(KeySalt);
-            var confirmationHashEncoded = Encode(ConfirmationHash);
+				// Create the streams used for decryption. 
+				using (var msDecrypt = new MemoryStream(cipherText)) {
+					using (var csDecrypt = new CryptoStream(msDecrypt, decryptor, CryptoStreamMode.Read)) {
+						using (var srDecrypt = new StreamReader(csDecrypt)) {
 
-            string serialized = $"{confirmationSaltEncoded}:{encodedKeySalt}:{confirmationHashEncoded}";
+							// Read the decrypted bytes from the decrypting stream
+							// and place them in a string.
+							plaintext = srDecrypt.ReadToEnd();
+						}
+					}
+				}
+			}
+			return plaintext;
+		}
 
-            return Encode(serialized);
-        }
+		private void EnsureUserKey() {
+			if (UserKey == null) throw new Exception("UserKey cannot be null (have you called LoadUserKey() ?)");
+		}
 
-        private static string Encode(string value)
-        {
-            return Base64UrlEncoder.Encode(value);
-        }
+		private void EnsureKey() {
+			if (Key == null) throw new Exception("Key cannot be null (have you called decrypted it?)");
+		}
 
-        private static string Encode(byte[] value)
-        {
-            return Base64UrlEncoder.Encode(value);
-        }
+		private static string Encode(string value) {
+			return Base64UrlEncoder.Encode(value);
+		}
 
-        private static string Decode(string value)
-        {
-            return Base64UrlEncoder.Decode(value);
-        }
+		private static string Encode(byte[] value) {
+			return Base64UrlEncoder.Encode(value);
+		}
 
-        private static byte[] DecodeBytes(string value)
-        {
-            return Base64UrlEncoder.DecodeBytes(value);
-        }
-    }
+		private static string Decode(string value) {
+			return Base64UrlEncoder.Decode(value);
+		}
+
+		private static byte[] DecodeBytes(string value) {
+			return Base64UrlEncoder.DecodeBytes(value);
+		}
+
+		private static byte[] ComputeHash(string password, string salt) {
+			var sha = SHA256.Create();
+			return sha.ComputeHash(Encoding.ASCII.GetBytes(password + salt));
+		}
+
+	}
 }

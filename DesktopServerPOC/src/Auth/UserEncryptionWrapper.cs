@@ -75,4 +75,67 @@ namespace DesktopServerPOC.Auth
                 throw new Exception("Auth has not been loaded");
         }
     }
+
+    /// <summary>
+    /// Keeps the key encrypted at rest and decrypts it only for the length of each Encrypt or
+    /// Decrypt call.
+    /// </summary>
+    public class UserEncryptionWrapper2
+    {
+        private UserEncryption _userEncryption;
+
+        public static PublicAuthValues2 SetupNew()
+        {
+            var auth = UserEncryption.Create();
+            // use to encrypt credentials
+            auth.TmpEncryptKey();
+            auth.GenerateConfirmationHash();
+
+            if (!auth.VerifyKey())
+            {
+                throw new Exception("Encryption failed");
+            }
+
+            return auth.PublicValues2;
+        }
+
+        /// <summary>
+        /// Returns null, not an exception, when the key fails to verify.
+        /// </summary>
+        public static UserEncryptionWrapper2 LoadExisting(PublicAuthValues2 values)
+        {
+            var user = UserEncryption.Init2(values);
+
+            if (!user.VerifyKey())
+            {
+                return null;
+            }
+
+            return new UserEncryptionWrapper2(user);
+        }
+
+        private UserEncryptionWrapper2(UserEncryption userEncryption)
+        {
+            _userEncryption = userEncryption;
+        }
+
+        public EncryptionDetails Encrypt(string value)
+        {
+            // If Encrypt throws, TmpEncryptKey is skipped and the key is left decrypted.
+            _userEncryption.TmpDecryptKey();
+            var result = _userEncryption.Encrypt(value);
+            _userEncryption.TmpEncryptKey();
+
+            return result;
+        }
+
+        public string Decrypt(EncryptionDetails encryptionDetails)
+        {
+            _userEncryption.TmpDecryptKey();
+            var result = _userEncryption.Decrypt(encryptionDetails);
+            _userEncryption.TmpEncryptKey();
+
+            return result;
+        }
+    }
 }
