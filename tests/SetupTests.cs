@@ -19,7 +19,7 @@ namespace Tests
             var auth = new AuthService(registry);
 
             var setup = auth.LoadFileSetup(path);
-            Assert.Equal(CyvotorFileSetupResultEnum.Success, setup.SetupFile(allowsOverride: true));
+            Assert.Equal(CyvotorFileSetupResultEnum.SetupSuccessful, setup.SetupFile(allowsOverride: true));
             setup.Close();
 
             var util = new CyvotorFileUtil(path);
@@ -61,7 +61,7 @@ namespace Tests
 
             Assert.False(auth.IsCyvotorFileSetup);
             var setup = auth.LoadFileSetup(path);
-            Assert.Equal(CyvotorFileSetupResultEnum.Success, setup.SetupFile(allowsOverride: true));
+            Assert.Equal(CyvotorFileSetupResultEnum.SetupSuccessful, setup.SetupFile(allowsOverride: true));
             Assert.True(auth.LoadFile(path).WasSuccessful);
             setup.Close();
             Directory.Delete(Path.GetDirectoryName(path), true);

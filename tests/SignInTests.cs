@@ -39,7 +39,7 @@ namespace Tests
             manager.ResetToken();
             var withoutToken = await StartSession(manager, false);
             manager.CloseSession();
-            Assert.Equal(ErrorType.ErrorCode.BrowserCloseTimeout, withoutToken.Error.Code);
+            Assert.Equal(ErrorType.ErrorCode.TokenRequired, withoutToken.Error.Code);
         }
 
         [Fact]
@@ -53,7 +53,7 @@ namespace Tests
             var refused = await StartSession(manager, true);
             manager.CloseSession();
             portal.Stop();
-            Assert.Equal(ErrorType.ErrorCode.UserNotLegit, refused.Error.Code);
+            Assert.Equal(ErrorType.ErrorCode.PermissionDenied, refused.Error.Code);
 
             // The client is saved now; with no portal the redirect can only come from elsewhere.
             manager = factory.SessionManager(OAuthUris.TestUris2());

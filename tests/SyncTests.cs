@@ -57,7 +57,7 @@ namespace Tests
 
             uploader.LogResult(uploaded, DateTime.UtcNow, false);
             uploader.Close();
-            Assert.Equal((long)CyvotorUploadResultEnum.Success, Scalar(path, "SELECT UploadResultStatus FROM SyncLog"));
+            Assert.Equal((long)CyvotorUploadResultEnum.Succeeded, Scalar(path, "SELECT UploadResultStatus FROM SyncLog"));
         }
 
         [Fact]
@@ -74,9 +74,9 @@ namespace Tests
             var offline = await uploader.SyncCloudChanges(OAuthUris.TestUris2(), unknown);
             uploader.Close();
 
-            Assert.Equal(CyvotorUploadResultEnum.Failed_in_User_Auth, changes.UploadResult);
-            Assert.Equal(CyvotorUploadResultEnum.Reauthenticate, upload.UploadResult);
-            Assert.Equal(CyvotorUploadResultEnum.Failed_to_Connect, offline.UploadResult);
+            Assert.Equal(CyvotorUploadResultEnum.UnAuthorized, changes.UploadResult);
+            Assert.Equal(CyvotorUploadResultEnum.UnAuthorized, upload.UploadResult);
+            Assert.Equal(CyvotorUploadResultEnum.UnexpectedFailure, offline.UploadResult);
         }
 
         [Fact]

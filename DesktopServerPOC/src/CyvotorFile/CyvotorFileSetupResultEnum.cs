@@ -1,7 +1,6 @@
 namespace DesktopServerPOC.CyvotorFile {
 	public enum CyvotorFileSetupResultEnum {
 		AlreadySetup = 1,
-		SetupSuccessful = 2,
-		Success = SetupSuccessful
+		SetupSuccessful = 2
 	}
 }

@@ -1,22 +1,18 @@
 namespace DesktopServerPOC.OAuth2
 {
     /// <summary>
-    /// Why a sign-in failed. Codes that one side sets and another reads under a second name are
-    /// aliases of one value.
+    /// Why a sign-in failed.
     /// </summary>
     public class ErrorType
     {
         public enum ErrorCode
         {
             NoError,
-            NONE = NoError,
             FailedToAquireClient,
             TokenRequired,
-            BrowserCloseTimeout = TokenRequired,
             BadPort,
             BadOAuth2CodeResponse,
             PermissionDenied,
-            UserNotLegit = PermissionDenied,
             BadOAuth2StateResponse,
             RequestTimeout,
             TokenResponseError,

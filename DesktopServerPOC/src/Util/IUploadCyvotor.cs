@@ -11,16 +11,7 @@ namespace DesktopServerPOC.Util {
 		UserError,
 		Timeout,
 		RequestError,
-		BadPort,
-		Success = Succeeded,
-		Reauthenticate = UnAuthorized,
-		Failed_in_User_Auth = UnAuthorized,
-		CriticalFailure = UnexpectedFailure,
-		Failed_in_Sync_Cloud_Changes = UnexpectedFailure,
-		Failed_to_Connect = UnexpectedFailure,
-		InvalidComputerGuid = BadComputerGuid,
-		AccessDenied = UserError,
-		TimeoutOccurred = Timeout
+		BadPort
 	}
 
 	public interface IUploadCyvotor {

@@ -32,19 +32,19 @@ namespace SyncGUI.Util
             HttpRequestResult<string> cloudChangesResult = await new Requests(uris).GetCloudChanges(token);
             if(!cloudChangesResult.RequestSuccessful)
             {
-                var resultE = CyvotorUploadResultEnum.Failed_in_Sync_Cloud_Changes;
-                // Any failure reason not listed here stays Failed_in_Sync_Cloud_Changes. A
-                // rejected upload is reported as a connection failure.
+                var resultE = CyvotorUploadResultEnum.UnexpectedFailure;
+                // Only a refused token gives UnAuthorized; a failed connection, a rejected upload
+                // and any other failure reason give UnexpectedFailure.
                 switch (cloudChangesResult.ErrorReason)
                 {
                     case RequestResultFailureEnum.Auth_Failure:
-                        resultE = CyvotorUploadResultEnum.Failed_in_User_Auth;
+                        resultE = CyvotorUploadResultEnum.UnAuthorized;
                         break;
                     case RequestResultFailureEnum.Failed_to_Connect:
-                        resultE = CyvotorUploadResultEnum.Failed_to_Connect;
+                        resultE = CyvotorUploadResultEnum.UnexpectedFailure;
                         break;
                     case RequestResultFailureEnum.File_Upload_Rejected:
-                        resultE = CyvotorUploadResultEnum.Failed_to_Connect;
+                        resultE = CyvotorUploadResultEnum.UnexpectedFailure;
                         break;
                 }
                 return CyvotorUploadResult<int>.Failed(resultE, "Sync Cloud Changes", cloudChangesResult.ErrorMessage);
@@ -58,7 +58,7 @@ namespace SyncGUI.Util
             cyvotorFileUtil.Close();
             if(error != null)
             {
-                return CyvotorUploadResult<int>.Failed(CyvotorUploadResultEnum.Failed_in_Sync_Cloud_Changes, "Sync Cloud Changes", error);
+                return CyvotorUploadResult<int>.Failed(CyvotorUploadResultEnum.UnexpectedFailure, "Sync Cloud Changes", error);
             }
             return CyvotorUploadResult<int>.Success(0);
             
@@ -96,27 +96,27 @@ namespace SyncGUI.Util
 
         /// <summary>
         /// Uses the same mapping as the switch in SyncCloudChanges; unlisted reasons fall back to
-        /// Failed_in_Sync_Cloud_Changes.
+        /// UnexpectedFailure.
         /// </summary>
         private CyvotorUploadResultEnum RequestResultToUploadResult(RequestResultFailureEnum result)
         {
             switch (result)
             {
                 case RequestResultFailureEnum.Auth_Failure:
-                    return CyvotorUploadResultEnum.Failed_in_User_Auth;
+                    return CyvotorUploadResultEnum.UnAuthorized;
 
                 case RequestResultFailureEnum.Failed_to_Connect:
-                    return CyvotorUploadResultEnum.Failed_to_Connect;
+                    return CyvotorUploadResultEnum.UnexpectedFailure;
 
                 case RequestResultFailureEnum.File_Upload_Rejected:
-                    return CyvotorUploadResultEnum.Failed_to_Connect;
+                    return CyvotorUploadResultEnum.UnexpectedFailure;
 
             }
             
-            return CyvotorUploadResultEnum.Failed_in_Sync_Cloud_Changes;
+            return CyvotorUploadResultEnum.UnexpectedFailure;
         }
 
-        public void LogResult<T>(CyvotorUploadResult<T> result, DateTime timeOfSync, bool isAutomated, ErrorType.ErrorCode errorCode = ErrorType.ErrorCode.NONE)
+        public void LogResult<T>(CyvotorUploadResult<T> result, DateTime timeOfSync, bool isAutomated, ErrorType.ErrorCode errorCode = ErrorType.ErrorCode.NoError)
         {
             CyvotorFileUtil cyvotorFileUtil = new CyvotorFileUtil(_cyvotorFileSession.CyvotorFile);
 

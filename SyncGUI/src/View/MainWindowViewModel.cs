@@ -41,7 +41,7 @@ namespace SyncGUI.View
         private Subject<Either<ErrorType, TokenDetails>> _onAuthenticateAuto;
         private bool _isUploading;
         /// <summary>
-        /// Set when the cloud changes or the upload return Reauthenticate, so the next manual sync
+        /// Set when the cloud changes or the upload return UnAuthorized, so the next manual sync
         /// resets the token before it starts a session.
         /// </summary>
         private bool _prevAuthFailed;
@@ -315,7 +315,7 @@ namespace SyncGUI.View
             {
                 if (prevAuthFailed)
                 {
-                    // Discards the stored token after a Reauthenticate result, so this session
+                    // Discards the stored token after an UnAuthorized result, so this session
                     // asks the user to sign in again.
                     _sessionManager.ResetToken();
                 }
@@ -355,32 +355,32 @@ namespace SyncGUI.View
                 CyvotorUploadResultEnum uploadResult;
                 switch (authenticationResult.Error.Code)
                 {
-                    case ErrorType.ErrorCode.UserNotLegit:
+                    case ErrorType.ErrorCode.PermissionDenied:
                         TerminateUploadWithErrorStatus($"Permission was denied. You can click 'Sync Now' to try again");
-                        uploadResult = CyvotorUploadResultEnum.AccessDenied;
+                        uploadResult = CyvotorUploadResultEnum.UserError;
                         break;
                     case ErrorType.ErrorCode.ComputerGuidIncorrect:
                         TerminateUploadWithErrorStatus($"The current Computer Guid is incorrect, try restarting the application");
-                        uploadResult = CyvotorUploadResultEnum.InvalidComputerGuid;
+                        uploadResult = CyvotorUploadResultEnum.BadComputerGuid;
                         break;
-                    case ErrorType.ErrorCode.BrowserCloseTimeout:
-                        // A browser-close timeout is expected only from scheduled syncs; a manual
+                    case ErrorType.ErrorCode.TokenRequired:
+                        // A token is required without signing in only in scheduled syncs; a manual
                         // sync reaching here throws.
                         if (isAutoSync == false)
                         {
-                            throw new Exception("INVARIANT ERROR: code " + ErrorType.ErrorCode.BrowserCloseTimeout + " should never occur unless Auto sync is being used");
+                            throw new Exception("INVARIANT ERROR: code " + ErrorType.ErrorCode.TokenRequired + " should never occur unless Auto sync is being used");
                         }
                         TerminateUploadWithErrorStatus(ERROR_AUTH_FAILED_AUTO);
-                        uploadResult = CyvotorUploadResultEnum.Reauthenticate;
+                        uploadResult = CyvotorUploadResultEnum.UnAuthorized;
                         break;
                     case ErrorType.ErrorCode.LibraryShellTimeout:
                         TerminateUploadWithErrorStatus(authenticationResult.Error.Message);
-                        uploadResult = CyvotorUploadResultEnum.TimeoutOccurred;
+                        uploadResult = CyvotorUploadResultEnum.Timeout;
                         break;
                     default:
                         Trace.WriteLine("WTF");
                         TerminateUploadWithErrorStatus(ERROR_GENERIC);
-                        uploadResult = CyvotorUploadResultEnum.CriticalFailure;
+                        uploadResult = CyvotorUploadResultEnum.UnexpectedFailure;
                         break;
                 }
                 // Authentication failures are logged with the error code, after the user has been
@@ -401,7 +401,7 @@ namespace SyncGUI.View
                 uploader.LogResult(syncResult, DateTime.UtcNow, isAutoSync, ErrorType.ErrorCode.NoError);
                 uploader.Close();
                 Trace.WriteLine("WTF 2");
-                var reauthenticate = syncResult.UploadResult == CyvotorUploadResultEnum.Reauthenticate;
+                var reauthenticate = syncResult.UploadResult == CyvotorUploadResultEnum.UnAuthorized;
                 _prevAuthFailed |= reauthenticate;
                 TerminateUploadWithErrorStatus(!reauthenticate ? ERROR_GENERIC : isAutoSync ? ERROR_AUTH_FAILED_AUTO : ERROR_AUTH_FAILED);
                 return;
@@ -416,7 +416,7 @@ namespace SyncGUI.View
             }
             catch (Exception e)
             {
-                uploader.LogResult(CyvotorUploadResult<string>.Failed(CyvotorUploadResultEnum.CriticalFailure, "Compressing Cyvotor", e.Message),
+                uploader.LogResult(CyvotorUploadResult<string>.Failed(CyvotorUploadResultEnum.UnexpectedFailure, "Compressing Cyvotor", e.Message),
                     DateTime.UtcNow, isAutoSync, ErrorType.ErrorCode.CyvotorServiceNotSetup);
                 uploader.Close();
                 TerminateUploadWithErrorStatus(ERROR_GENERIC);
@@ -437,15 +437,15 @@ namespace SyncGUI.View
                 String newStatus = "IF THIS HAS NOT BE SET SOMETHING ELSE, SOMETHING HAS GONE HORRIBLY WRONG";
                 switch (status)
                 {
-                    case CyvotorUploadResultEnum.Success:
+                    case CyvotorUploadResultEnum.Succeeded:
                         newStatus = "Finished Syncing Successfully at " + DateTime.Now.ToString() + ".";
                         break;
-                    case CyvotorUploadResultEnum.Reauthenticate:
+                    case CyvotorUploadResultEnum.UnAuthorized:
                         // Makes the next manual sync reset the token and sign in afresh.
                         _prevAuthFailed = true;
                         newStatus = isAutoSync ? ERROR_AUTH_FAILED_AUTO : ERROR_AUTH_FAILED;
                         break;
-                    case CyvotorUploadResultEnum.CriticalFailure:
+                    case CyvotorUploadResultEnum.UnexpectedFailure:
                         newStatus = isAutoSync ? ERROR_AUTH_FAILED_AUTO : "Failed to sync, please click 'Sync Now' button to try again";
                         break;
                 };
@@ -458,7 +458,7 @@ namespace SyncGUI.View
                 }
                 StatusMessage = newStatus;
                 NotifySyncPropertyChange();
-                ShowTaskBarError(status != CyvotorUploadResultEnum.Success);
+                ShowTaskBarError(status != CyvotorUploadResultEnum.Succeeded);
             });
         }
 

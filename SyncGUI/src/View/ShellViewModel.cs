@@ -89,7 +89,7 @@ namespace SyncGUI.View
                 // Override is allowed so the setup values are rewritten if the file already holds
                 // any.
                 var loadResult = result.SetupFile(allowsOverride: true);
-                if (loadResult != CyvotorFileSetupResultEnum.Success)
+                if (loadResult != CyvotorFileSetupResultEnum.SetupSuccessful)
                 {
                     var setupModel = new SetupViewModel(_pages, _registrySettings);
                     ActivateItem(setupModel);
