@@ -47,11 +47,11 @@ namespace DesktopServerPOC.Auth {
 		}
 
 		public static UserEncryption Create(ISaltHelper saltHelper) {
-			var rcsp = Rijndael.Create();
+			var rijn = Rijndael.Create();
 			var userKey = new UserEncryption();
 			userKey.ConfirmationSalt = saltHelper.GetSalt(SALT_LENGTH);
 			userKey.KeySalt = saltHelper.GetSalt(SALT_LENGTH);
-			userKey.Key = rcsp.Key;
+			userKey.Key = rijn.Key;
 			return userKey;
 		}
 

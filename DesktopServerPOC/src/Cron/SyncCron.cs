@@ -59,7 +59,7 @@ namespace DesktopServerPOC.Cron
 
             _timer = new System.Timers.Timer();
             _timer.Interval = (double)interval;
-            _timer.Elapsed += new System.Timers.ElapsedEventHandler(myEvent);
+            _timer.Elapsed += new System.Timers.ElapsedEventHandler(OnTimerElapsed);
             _timer.Enabled = true;            
             _timer.Start();
 
@@ -120,7 +120,7 @@ namespace DesktopServerPOC.Cron
         /// Runs on a timer thread; the null-conditional call skips the action if sync was disabled
         /// concurrently.
         /// </summary>
-        private void myEvent(object source, System.Timers.ElapsedEventArgs e)
+        private void OnTimerElapsed(object source, System.Timers.ElapsedEventArgs e)
         {
             _runThis?.Invoke();
         }

@@ -60,8 +60,7 @@ namespace DesktopServerPOC.OAuth2
         /// </summary>
         internal static HttpClient GetHttpClient()
         {
-            HttpClient httpClient = new HttpClient();
-            return httpClient;            
+            return new HttpClient();
         }
         
         public SessionManager(OAuthUris uris, ICyvotorFileSession credentialPeristence, IObserver<Either<ErrorType, TokenDetails>> clientSubject)
@@ -144,7 +143,7 @@ namespace DesktopServerPOC.OAuth2
             // opened, so the user is never sent to a page whose redirect has nowhere to land.
             try
             {
-                _webServer = new WebServer(HandleAuthServerRedirect, _uris.ServerPort);
+                _webServer = new WebServer(_uris.ServerPort, HandleAuthServerRedirect);
             }
             catch (PortException)
             {
@@ -512,14 +511,6 @@ namespace DesktopServerPOC.OAuth2
             _isRunning = true;
         }
 
-        /// <summary>
-        /// Same as the other constructor with the arguments swapped, matching how SessionManager
-        /// passes the handler first.
-        /// </summary>
-        public WebServer(Func<HttpListenerRequest, WebResult> method, int port)
-            : this(port, method)
-        { }
-        
         /// <summary>
         /// The accept loop runs on a pool thread. Each accepted context is handed to a further pool
         /// item so one slow response does not block accepting.

@@ -47,16 +47,12 @@ namespace DesktopServerPOC.Util
             if (IsSetup)
                 return;
 
-            DataTable dt = _con.GetSchema("Tables");
-
             OleDbCommand cmd = new OleDbCommand();
             cmd.Connection = _con;
 
             cmd.CommandText = @"CREATE TABLE [SyncDetails] ([EncryptDetails] Text, [Key] Text, [ClientId] Text, [ClientSecret] Text, [Token] Text,[ComputerGuid] Text,[AutoSync] Bit,[SyncInterval] Text);";
 
             cmd.ExecuteNonQuery();
-
-            DataTable dt2 = _con.GetSchema("Tables");
 
             OleDbCommand cmd2 = new OleDbCommand();
             cmd2.Connection = _con;

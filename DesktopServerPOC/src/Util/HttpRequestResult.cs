@@ -42,8 +42,7 @@ namespace DesktopServerPOC.Util
         /// </summary>
         public static HttpRequestResult<T> Ok(T result)
         {
-            var requestResult = new HttpRequestResult<T>(200, result);
-            return requestResult;
+            return new HttpRequestResult<T>(200, result);
         }
 
         public HttpRequestResult(int statusCode, T result)

@@ -46,7 +46,7 @@ namespace SyncGUI.Util
             {
                 // this is to unregister from two-way updating when the vm changes in order to avoid
                 // the vms old value from being applied to the vm after re-subscribing to the PropertyChanged
-                ((PasswordBox)d).PasswordChanged -= PasswordChanged;
+                box.PasswordChanged -= PasswordChanged;
             }
 
             // when the BoundPassword attached property gets changed on the ViewModel side we
@@ -68,7 +68,7 @@ namespace SyncGUI.Util
                 box.Password = String.Empty;
             }
         
-            ((PasswordBox)d).PasswordChanged += PasswordChanged;
+            box.PasswordChanged += PasswordChanged;
         }
 
         // when the user modifies the value in the UI side

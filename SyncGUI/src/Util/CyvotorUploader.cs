@@ -32,22 +32,22 @@ namespace SyncGUI.Util
             HttpRequestResult<string> cloudChangesResult = await new Requests(uris).GetCloudChanges(token);
             if(!cloudChangesResult.RequestSuccessful)
             {
-                var resultE = CyvotorUploadResultEnum.UnexpectedFailure;
+                var uploadResult = CyvotorUploadResultEnum.UnexpectedFailure;
                 // Only a refused token gives UnAuthorized; a failed connection, a rejected upload
                 // and any other failure reason give UnexpectedFailure.
                 switch (cloudChangesResult.ErrorReason)
                 {
                     case RequestResultFailureEnum.Auth_Failure:
-                        resultE = CyvotorUploadResultEnum.UnAuthorized;
+                        uploadResult = CyvotorUploadResultEnum.UnAuthorized;
                         break;
                     case RequestResultFailureEnum.Failed_to_Connect:
-                        resultE = CyvotorUploadResultEnum.UnexpectedFailure;
+                        uploadResult = CyvotorUploadResultEnum.UnexpectedFailure;
                         break;
                     case RequestResultFailureEnum.File_Upload_Rejected:
-                        resultE = CyvotorUploadResultEnum.UnexpectedFailure;
+                        uploadResult = CyvotorUploadResultEnum.UnexpectedFailure;
                         break;
                 }
-                return CyvotorUploadResult<int>.Failed(resultE, "Sync Cloud Changes", cloudChangesResult.ErrorMessage);
+                return CyvotorUploadResult<int>.Failed(uploadResult, "Sync Cloud Changes", cloudChangesResult.ErrorMessage);
             }
 
             // A fresh CyvotorFileUtil is opened for this apply and closed straight away, before the

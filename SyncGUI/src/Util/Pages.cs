@@ -5,6 +5,7 @@ using DesktopServerPOC.Cron;
 using DesktopServerPOC.OAuth2;
 using DesktopServerPOC.Util;
 using System.Collections.Generic;
+using SyncGUI.View;
 
 namespace SyncGUI.Util
 {
@@ -24,12 +25,11 @@ namespace SyncGUI.Util
         }
 
         /// <summary>
-        /// The main page receives the file service under the key "cyvotorFileService", so the receiving
-        /// side must read that exact key.
+        /// The main page receives the file service under the key that ShellViewModel reads it by.
         /// </summary>
         public static Pages MainPage(ICyvotorFileService cyvotorFileService)
         {
-            return new Pages() { PageType = PageType.Main, Args = { { "cyvotorFileService", cyvotorFileService } } };
+            return new Pages() { PageType = PageType.Main, Args = { { ShellViewModel.ARG_CYVOTOR_FILE_SERVICE, cyvotorFileService } } };
         }
         public static Pages Login()
         {

@@ -115,9 +115,8 @@ namespace SyncGUI.View
             {
                 // On a parse failure the port keeps its previous value. The notification makes the
                 // bound field show that value again.
-                int parsedPort = 8080;
-                bool result = Int32.TryParse(value, out parsedPort);
-                if (result == true)
+                int parsedPort;
+                if (Int32.TryParse(value, out parsedPort))
                 {
                     _uris.ServerPort = parsedPort;
                 }

@@ -31,7 +31,6 @@ namespace SyncGUI.View
             _isSaving = false;
             _registrySettings = registrySettings;
             _authService = new AuthService(_registrySettings);
-            _isSaving = false;
         }
 
         public String CyvotorFile

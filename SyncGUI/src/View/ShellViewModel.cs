@@ -85,10 +85,10 @@ namespace SyncGUI.View
 
             if (!_authService.IsCyvotorFileSetup)
             {
-                var result = _authService.LoadFileSetup(cyvotorFile);
+                var fileSetup = _authService.LoadFileSetup(cyvotorFile);
                 // Override is allowed so the setup values are rewritten if the file already holds
                 // any.
-                var loadResult = result.SetupFile(allowsOverride: true);
+                var loadResult = fileSetup.SetupFile(allowsOverride: true);
                 if (loadResult != CyvotorFileSetupResultEnum.SetupSuccessful)
                 {
                     var setupModel = new SetupViewModel(_pages, _registrySettings);
@@ -100,8 +100,8 @@ namespace SyncGUI.View
             var loadedResult = _authService.LoadFile(cyvotorFile);
             if (loadedResult.WasSuccessful == false)
             {
-                var fd = new SetupViewModel(_pages, _registrySettings);
-                ActivateItem(fd);
+                var setupModel = new SetupViewModel(_pages, _registrySettings);
+                ActivateItem(setupModel);
                 return;
             }
 
